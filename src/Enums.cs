@@ -1,0 +1,12 @@
+namespace midPay
+{
+	public enum Products
+	{
+		PayPal
+	}
+
+	public enum Versions
+	{
+		Free
+	}
+}
