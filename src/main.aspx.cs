@@ -316,7 +316,7 @@ namespace midPay
 			String strNewValue = strFormValues + "&cmd=_notify-validate";
 
 			/* Create the request back to PayPal */
-			HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create("https://www.paypal.com/cgi-bin/webscr");
+			HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(ConfigurationSettings.AppSettings["mpPayPalURL"]);
 
 
 			/* Set values for the request back */

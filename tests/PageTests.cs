@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -38,6 +39,18 @@ namespace midPay.Tests
 			return await http.GetStringAsync(Page + "?setupdatabase=1");
 			}
 
+		static Dictionary<string, string> Notification(string txnID)
+			{
+			return new Dictionary<string, string> {
+				{"txn_type", "subscr_signup"}, {"first_name", "Ann Marie"}, {"last_name", "Lee"}, {"payer_email", "ann@example.com"}, {"address_state", "CA"},
+				{"mc_gross", "12.50"}, {"mc_fee", "0.66"}, {"mc_currency", "USD"}, {"txn_id", txnID}, {"custom", "order-7"} };
+			}
+
+		static string[] Mails()
+			{
+			return Directory.GetFiles("/var/tmp/midpay-mail/new");
+			}
+
 		[Fact]
 		public async Task SetupCreatesEmptyTablesAndShowsDatabaseRunning()
 			{
@@ -62,6 +75,35 @@ namespace midPay.Tests
 			page = await http.GetStringAsync(Page);
 			Assert.Contains("<span id=\"dbLabel\" style=\"color:Red;\">Error</span>", page);
 			Assert.Contains("Table 'midpay.mpCustomers' doesn't exist", page);
+			}
+
+		[Fact]
+		public async Task VerifiedNotificationsRecordCustomerAndTransaction()
+			{
+			await SetUp();
+			foreach(string txnID in new string[] {"T-1", "T-2"})
+				{
+				HttpResponseMessage sent = await http.PostAsync("http://localhost:8081/simulate?notify_url=" + Page, new FormUrlEncodedContent(Notification(txnID)));
+				Assert.Equal("200", await sent.Content.ReadAsStringAsync());
+				}
+			string customer = "Ann Marie|Lee|ann@example.com|CA|(midPay)|(midPay)|(midPay)|(midPay)";
+			Assert.Equal(new string[] {customer, customer}, Query("SELECT FirstName, LastName, Email, State, Username, Password, PayPalID, Custom FROM mpCustomers"));
+			string transaction = "(midPay)|(midPay)|(midPay)|(midPay)|12.5|0|(midPay)";
+			Assert.Equal(new string[] {transaction, transaction}, Query("SELECT TransactionID, SubscriberID, SubscriberStatus, Custom, Payment, Fee, Currency FROM mpTransactions"));
+			}
+
+		[Fact]
+		public async Task UnverifiedNotificationMailsWarningAndRecordsNothing()
+			{
+			await SetUp();
+			string[] before = Mails();
+			(await http.PostAsync(Page, new FormUrlEncodedContent(Notification("T-3")))).EnsureSuccessStatusCode();
+			Assert.Empty(Query("SELECT * FROM mpCustomers"));
+			Assert.Empty(Query("SELECT * FROM mpTransactions"));
+			string mail = File.ReadAllText(Mails().Except(before).Single());
+			Assert.Contains("To: <warnings@localhost>", mail);
+			Assert.Contains("Subject: midPay Warning", mail);
+			Assert.Contains("PayPal sent a(n) INVALID response on ", mail);
 			}
 	}
 }
