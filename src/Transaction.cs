@@ -1,6 +1,7 @@
 namespace midPay
 {
 	using System;
+	using System.Globalization;
 
 	public class Transaction
 	{
@@ -17,7 +18,7 @@ namespace midPay
 
 		public Transaction(string id, string email, string status, string invoice, string signature, string custom, string pmnt, string fe, string crncy, Versions v, bool ovrd)
 			{
-			txEmail = email; paymnt = Double.Parse(pmnt);
+			txEmail = email; if(pmnt != "") paymnt = Double.Parse(pmnt, CultureInfo.InvariantCulture);
 
 			if(v == Versions.Free && !ovrd)
 				{
@@ -25,7 +26,7 @@ namespace midPay
 				}
 			else
 				{
-				txID = id; txStatus = status; txInvoice = invoice; txSigned = signature; cstm = custom; fee = Double.Parse(fe); curn = crncy;
+				txID = id; txStatus = status; txInvoice = invoice; txSigned = signature; cstm = custom; if(fe != "") fee = Double.Parse(fe, CultureInfo.InvariantCulture); curn = crncy;
 				}
 			}
 

@@ -81,15 +81,17 @@ namespace midPay.Tests
 		public async Task VerifiedNotificationsRecordCustomerAndTransaction()
 			{
 			await SetUp();
-			foreach(string txnID in new string[] {"T-1", "T-2"})
+			Dictionary<string, string> noGross = Notification("T-3");
+			noGross.Remove("mc_gross");
+			foreach(Dictionary<string, string> notification in new Dictionary<string, string>[] {Notification("T-1"), Notification("T-2"), noGross})
 				{
-				HttpResponseMessage sent = await http.PostAsync("http://localhost:8081/simulate?notify_url=" + Page, new FormUrlEncodedContent(Notification(txnID)));
+				HttpResponseMessage sent = await http.PostAsync("http://localhost:8081/simulate?notify_url=" + Page, new FormUrlEncodedContent(notification));
 				Assert.Equal("200", await sent.Content.ReadAsStringAsync());
 				}
 			string customer = "Ann Marie|Lee|ann@example.com|CA|(midPay)|(midPay)|(midPay)|(midPay)";
-			Assert.Equal(new string[] {customer, customer}, Query("SELECT FirstName, LastName, Email, State, Username, Password, PayPalID, Custom FROM mpCustomers"));
+			Assert.Equal(new string[] {customer, customer, customer}, Query("SELECT FirstName, LastName, Email, State, Username, Password, PayPalID, Custom FROM mpCustomers"));
 			string transaction = "(midPay)|(midPay)|(midPay)|(midPay)|12.5|0|(midPay)";
-			Assert.Equal(new string[] {transaction, transaction}, Query("SELECT TransactionID, SubscriberID, SubscriberStatus, Custom, Payment, Fee, Currency FROM mpTransactions"));
+			Assert.Equal(new string[] {transaction, transaction, "(midPay)|(midPay)|(midPay)|(midPay)|0|0|(midPay)"}, Query("SELECT TransactionID, SubscriberID, SubscriberStatus, Custom, Payment, Fee, Currency FROM mpTransactions"));
 			}
 
 		[Fact]
