@@ -24,6 +24,13 @@ namespace midPay
 			message.Body = body;
 			message.BodyFormat = MailFormat.Text;
 
+			if(slogin)
+				{
+				message.Fields["http://schemas.microsoft.com/cdo/configuration/smtpauthenticate"] = 1;
+				message.Fields["http://schemas.microsoft.com/cdo/configuration/sendusername"] = suser;
+				message.Fields["http://schemas.microsoft.com/cdo/configuration/sendpassword"] = spass;
+				}
+
 			SmtpMail.SmtpServer=server;
 
 			//Send
