@@ -272,11 +272,12 @@ namespace midPay
 				{
 				if(vl[s] != null)
 					{
-					url += s + "=" + vl[s].ToString() + "&";
+					url += s + "=" + HttpUtility.UrlEncode(vl[s].ToString()) + "&";
 					}
 				}
 
 			url = url.TrimEnd(new char[] {'&'});
+			WebRequest.Create(url).GetResponse().Close();
 
 			return url;
 			}
