@@ -58,8 +58,10 @@ namespace midPay
 			command.Parameters.Add(new OdbcParameter("Fee", t.Fee.ToString()));
 			command.Parameters.Add(new OdbcParameter("Currency", t.Currency));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 			}
 
 		public static void SignupUser(Customer c)
@@ -92,8 +94,10 @@ namespace midPay
 			command.Parameters.Add(new OdbcParameter("State", c.State));
 			command.Parameters.Add(new OdbcParameter("Custom", c.Custom));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 			}
 
 		public static void CancelUser(Customer c)
@@ -108,8 +112,10 @@ namespace midPay
 			OdbcCommand command = new OdbcCommand(sqlC, connection);
 			command.Parameters.Add(new OdbcParameter("PayPalID", c.PayPalID));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 			}
 
 		public static void UpdateUser(Customer c)
@@ -133,8 +139,10 @@ namespace midPay
 			command.Parameters.Add(new OdbcParameter("LastName", c.LastName));
 			command.Parameters.Add(new OdbcParameter("PayPalID", c.PayPalID));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 			}
 
 		public static bool CreateTables()
@@ -148,13 +156,17 @@ namespace midPay
 
 			OdbcCommand command = new OdbcCommand(sqlC, connection);
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 
 			command = new OdbcCommand(sqlT, connection);
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 
 			return true;
 			}
@@ -170,16 +182,20 @@ namespace midPay
 			OdbcCommand command = new OdbcCommand(sqlC, connection);
 			command.Parameters.Add(new OdbcParameter("Username", key));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 
 			connection = new OdbcConnection(connectionString);
 			string sqlT = "DELETE FROM " + tableT + " WHERE TransactionID = ?";
 			command = new OdbcCommand(sqlT, connection);
 			command.Parameters.Add(new OdbcParameter("TransactionID", key));
 			connection.Open();
-			command.ExecuteNonQuery();
-			connection.Close();
+			try
+				{command.ExecuteNonQuery();}
+			finally
+				{connection.Close();}
 
 			return true;
 			}
