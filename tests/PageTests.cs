@@ -81,7 +81,7 @@ namespace midPay.Tests
 		public async Task VerifiedNotificationsRecordCustomerAndTransaction()
 			{
 			await SetUp();
-			Dictionary<string, string> noGross = Notification("T-3");
+			Dictionary<string, string> noGross = Notification("T-4");
 			noGross.Remove("mc_gross");
 			foreach(Dictionary<string, string> notification in new Dictionary<string, string>[] {Notification("T-1"), Notification("T-2"), noGross})
 				{
