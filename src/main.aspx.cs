@@ -134,8 +134,8 @@ namespace midPay
 					}
 				else
 					{
-					string[] warning = new string[5]{"PayPal sent a(n) ", strResponse, " response on ", DateTime.Now.ToString(), ". This may be caused by a search engine hitting the midPay page, or by having non-alpha numeric symbols in your product name.\n\nmidPay engine v2"};
-					Utilities.SendEmail("midPay Warning", String.Concat(warning), warningEmail);
+					string warning = "PayPal sent a(n) " + strResponse + " response on " + DateTime.Now.ToString() + ". This may be caused by a search engine hitting the midPay page, or by having non-alpha numeric symbols in your product name.\n\nmidPay engine v2";
+					Utilities.SendEmail("midPay Warning", warning, warningEmail);
 					}
 				}
 			else
@@ -145,7 +145,7 @@ namespace midPay
 				Transaction iniTransaction = new Transaction(dummy, dummy, dummy, dummy, dummy, dummy, dummy, dummy, dummy, Version, true);
 				Customer iniCustomer = new Customer(dummy, dummy, dummy, dummy, dummy, dummy, dummy, dummy, dummy, dummy, Version, true);
 
-				this.versionLabel.Text = String.Concat(Version.ToString(), " Version for ", Product.ToString());
+				this.versionLabel.Text = Version + " Version for " + Product;
 
 				try
 					{
